@@ -1082,7 +1082,7 @@ namespace TALBETIX
 			BitmapData bmpData = destImage.LockBits(new Rectangle(0, 0, destImage.Width, destImage.Height),
 			ImageLockMode.ReadWrite, destImage.PixelFormat);
 			byte* pDest = (byte*)bmpData.Scan0.ToPointer();
-			for (int y = 0; y < width - 2; y += 2)
+			for (int y = 1; y < width - 2; y += 2)
 			{
 				for (int x = 1; x < height - 2; x += 2)
 				{
