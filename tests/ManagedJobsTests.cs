@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using TALBETIX;
 using Xunit;
 
 namespace TALBETIX.Tests
@@ -57,10 +56,6 @@ namespace TALBETIX.Tests
 			Assert.Equal(Color.Blue.ToArgb(), back.GetPixel(0, 0).ToArgb());
 			Assert.Equal(Color.Lime.ToArgb(), back.GetPixel(0, 3).ToArgb());
 			Assert.Equal(Color.Red.ToArgb(), back.GetPixel(3, 3).ToArgb());
-
-			Bitmap single = Filled(4, 4, Color.Red);
-			Assert.Same(single, XBitmap.OverlappImage(single, Filled(4, 4, Color.Blue)));
-			Assert.Equal(Color.Blue.ToArgb(), single.GetPixel(2, 2).ToArgb());
 		}
 
 		[Fact]

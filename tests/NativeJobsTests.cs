@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
-using TALBETIX;
 using Xunit;
 using static TALBETIX.Tests.ManagedJobsTests;
 
