@@ -1114,9 +1114,12 @@ namespace TALBETIX
 			destImage = new Bitmap(width, height, PixelFormat.Format24bppRgb);
 			BitmapData bitmapData = destImage.LockBits(new Rectangle(0, 0, destImage.Width, destImage.Height), ImageLockMode.ReadWrite, destImage.PixelFormat);
 			IntPtr intPtr = bitmapData.Scan0;
-			// The copy length is Stride*height, which matches the buffer length of width*height*3
-			// only when width*3 is a multiple of 4. For example, width 640 gives a stride of 1920.
-			System.Runtime.InteropServices.Marshal.Copy(destPixels, 0, intPtr, bitmapData.Stride * height);
+			// GDI+ pads each row to a multiple of 4 bytes, so each row of width*3 bytes is copied to
+			// its own start, Stride bytes after the last.
+			for (int y = 0; y < height; y++)
+			{
+				System.Runtime.InteropServices.Marshal.Copy(destPixels, y * width * 3, intPtr + y * bitmapData.Stride, width * 3);
+			}
 			destImage.UnlockBits(bitmapData);
 			return destImage;
 		}
@@ -1144,9 +1147,12 @@ namespace TALBETIX
 			destImage = new Bitmap(width, height, PixelFormat.Format24bppRgb);
 			BitmapData bitmapData = destImage.LockBits(new Rectangle(0, 0, destImage.Width, destImage.Height), ImageLockMode.ReadWrite, destImage.PixelFormat);
 			IntPtr intPtr = bitmapData.Scan0;
-			// The same stride rule applies: width*3 must be a multiple of 4 so that Stride*height
-			// does not exceed destPixels.
-			System.Runtime.InteropServices.Marshal.Copy(destPixels, 0, intPtr, bitmapData.Stride * height);
+			// Row by row, as in the pointer overload, since each bitmap row starts Stride bytes
+			// after the last.
+			for (int y = 0; y < height; y++)
+			{
+				System.Runtime.InteropServices.Marshal.Copy(destPixels, y * width * 3, intPtr + y * bitmapData.Stride, width * 3);
+			}
 			destImage.UnlockBits(bitmapData);
 			Log.Write("RGB = >BGR ending...");
 			return destImage;

@@ -95,7 +95,8 @@ namespace TALBETIX.Tests
 		[Fact]
 		public unsafe void Rgb8packedTo24RgbSwapsBytesAndLogs()
 		{
-			int w = 4, h = 2;
+			// 15-byte rows, which GDI+ pads to 16.
+			int w = 5, h = 2;
 			byte[] packed = new byte[w * h * 3];
 			for (int i = 0; i < packed.Length; i++)
 			{
