@@ -1072,7 +1072,7 @@ namespace TALBETIX
 		/// <summary>
 		/// Demosaics in steps of 2x2 blocks. The loop variable named y runs over columns and is
 		/// passed as the column argument, and x runs over rows. Pixels that no block visits keep
-		/// whatever the new bitmap already held.
+		/// the zero that the packed buffer starts with, so they stay black.
 		/// </summary>
 		public static unsafe Bitmap BayerGR8To24Rgb(IntPtr pData, int width, int height)
 		{
@@ -1082,12 +1082,21 @@ namespace TALBETIX
 			BitmapData bmpData = destImage.LockBits(new Rectangle(0, 0, destImage.Width, destImage.Height),
 			ImageLockMode.ReadWrite, destImage.PixelFormat);
 			byte* pDest = (byte*)bmpData.Scan0.ToPointer();
+			// bayer_bilinear writes rows of width*3 bytes, so the blocks go to a packed buffer and
+			// each row is then copied to its place in the padded bitmap.
+			byte[] packed = new byte[width * height * 3];
+			GCHandle handle = GCHandle.Alloc(packed, GCHandleType.Pinned);
 			for (int y = 1; y < width - 2; y += 2)
 			{
 				for (int x = 1; x < height - 2; x += 2)
 				{
-					bayer_bilinear(pData, bmpData.Scan0, width, y, x);
+					bayer_bilinear(pData, handle.AddrOfPinnedObject(), width, y, x);
 				}
+			}
+			handle.Free();
+			for (int row = 0; row < height; row++)
+			{
+				System.Runtime.InteropServices.Marshal.Copy(packed, row * width * 3, (IntPtr)(pDest + row * bmpData.Stride), width * 3);
 			}
 			destImage.UnlockBits(bmpData);
 			return destImage;

@@ -69,7 +69,8 @@ namespace TALBETIX.Tests
 		public unsafe void BayerGR8To24RgbTurnsRedMosaicRed()
 		{
 			// GR mosaic: even rows G R G R..., odd rows B G B G...; only the red sites are lit.
-			int w = 8, h = 8;
+			// A width of 10 gives 30-byte rows, which GDI+ pads to 32.
+			int w = 10, h = 8;
 			byte[] mosaic = new byte[w * h];
 			for (int y = 0; y < h; y += 2)
 			{
