@@ -355,6 +355,7 @@ namespace TALBETIX
 			{
 				BitmapData bi = colorBmp.LockBits(new Rectangle(0, 0, colorBmp.Width, colorBmp.Height), ImageLockMode.ReadWrite, colorBmp.PixelFormat);
 				zcv_yuv4222bgr(source, bi.Scan0, colorBmp.Height, colorBmp.Width, colorBmp.Width * 2);
+				zcv_bgr2rgb(bi.Scan0, bi.Scan0, colorBmp.Height, colorBmp.Width, bi.Stride);
 				colorBmp.UnlockBits(bi);
 				return colorBmp;
 			}
@@ -371,6 +372,7 @@ namespace TALBETIX
 			{
 				BitmapData bi = colorBmp.LockBits(new Rectangle(0, 0, colorBmp.Width, colorBmp.Height), ImageLockMode.ReadWrite, colorBmp.PixelFormat);
 				zcv_yuv4222bgr(source, bi.Scan0, colorBmp.Height, colorBmp.Width, colorBmp.Width * 2);
+				zcv_bgr2rgb(bi.Scan0, bi.Scan0, colorBmp.Height, colorBmp.Width, bi.Stride);
 				colorBmp.UnlockBits(bi);
 				return colorBmp;
 			}

@@ -165,6 +165,9 @@ namespace TALBETIX.Tests
 			Bitmap fromPointer = Pinned(yuv, p => XBitmap.Yuv422To24Rgb(p, 4, 1));
 			AssertColour(255, 255, 255, fromPointer.GetPixel(0, 0), 2);
 			AssertColour(0, 0, 0, fromPointer.GetPixel(1, 0), 2);
+			// R, G, B in memory: a GDI+ bitmap shows red as blue.
+			AssertColour(0, 0, 255, fromPointer.GetPixel(2, 0), 4);
+			AssertColour(0, 0, 255, XBitmap.Yuv422To24Rgb(yuv, 4, 1).GetPixel(3, 0), 4);
 		}
 
 		[Fact]
