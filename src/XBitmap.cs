@@ -156,6 +156,7 @@ namespace TALBETIX
 				w -= (w % 4);
 				h -= (h % 4);
 				bitmap = new Bitmap(w, h, bmpSource.PixelFormat);
+				if (bmpSource.PixelFormat == PixelFormat.Format8bppIndexed) { bitmap.Palette = bmpSource.Palette; }
 				BitmapData SourceData = bmpSource.LockBits(new Rectangle(0, 0, bmpSource.Width, bmpSource.Height), ImageLockMode.ReadOnly, bmpSource.PixelFormat);
 				BitmapData bi = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, bitmap.PixelFormat);
 
@@ -202,6 +203,7 @@ namespace TALBETIX
 				w -= (w % 4);
 				h -= (h % 4);
 				bitmap = new Bitmap(w, h, bmpSource.PixelFormat);
+				if (bmpSource.PixelFormat == PixelFormat.Format8bppIndexed) { bitmap.Palette = bmpSource.Palette; }
 				BitmapData SourceData = bmpSource.LockBits(new Rectangle(0, 0, bmpSource.Width, bmpSource.Height), ImageLockMode.ReadOnly, bmpSource.PixelFormat);
 				BitmapData bi = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, bitmap.PixelFormat);
 
@@ -712,6 +714,12 @@ namespace TALBETIX
 			Bitmap colorBmp = new Bitmap(bmpSource.Width, bmpSource.Height, PixelFormat.Format8bppIndexed);
 			try
 			{
+				ColorPalette palette = colorBmp.Palette;
+				for (int i = 0; i < 256; i++)
+				{
+					palette.Entries[i] = Color.FromArgb(i, i, i);
+				}
+				colorBmp.Palette = palette;
 				BitmapData bi = bmpSource.LockBits(new Rectangle(0, 0, bmpSource.Width, bmpSource.Height), ImageLockMode.ReadOnly, bmpSource.PixelFormat);
 				BitmapData ci = colorBmp.LockBits(new Rectangle(0, 0, colorBmp.Width, colorBmp.Height), ImageLockMode.ReadWrite, colorBmp.PixelFormat);
 				zcv_rgb2gray(bi.Scan0, ci.Scan0, colorBmp.Height, colorBmp.Width, bi.Stride);
@@ -735,6 +743,12 @@ namespace TALBETIX
 			Bitmap colorBmp = new Bitmap(bmpSource.Width, bmpSource.Height, PixelFormat.Format8bppIndexed);
 			try
 			{
+				ColorPalette palette = colorBmp.Palette;
+				for (int i = 0; i < 256; i++)
+				{
+					palette.Entries[i] = Color.FromArgb(i, i, i);
+				}
+				colorBmp.Palette = palette;
 				BitmapData bi = bmpSource.LockBits(new Rectangle(0, 0, bmpSource.Width, bmpSource.Height), ImageLockMode.ReadOnly, bmpSource.PixelFormat);
 				BitmapData ci = colorBmp.LockBits(new Rectangle(0, 0, colorBmp.Width, colorBmp.Height), ImageLockMode.ReadWrite, colorBmp.PixelFormat);
 				zcv_bgr2gray(bi.Scan0, ci.Scan0, colorBmp.Height, colorBmp.Width, bi.Stride);

@@ -37,6 +37,12 @@ namespace TALBETIX.Tests
 			}
 			Marshal.Copy(bytes, 0, data.Scan0, bytes.Length);
 			bitmap.UnlockBits(data);
+			ColorPalette palette = bitmap.Palette;
+			for (int i = 0; i < 256; i++)
+			{
+				palette.Entries[i] = Color.FromArgb(i, i, i);
+			}
+			bitmap.Palette = palette;
 			return bitmap;
 		}
 
@@ -84,6 +90,7 @@ namespace TALBETIX.Tests
 			Assert.Equal(new Size(8, 8), gray.Size);
 			Assert.Equal(40, bytes[3 * stride + 1]);
 			Assert.Equal(200, bytes[3 * stride + 7]);
+			AssertColour(40, 40, 40, gray.GetPixel(1, 3));
 		}
 
 		[Fact]
@@ -119,6 +126,7 @@ namespace TALBETIX.Tests
 					AssertColour((8 + x) * 10, (8 + y) * 10, 0, result.GetPixel(x, y));
 				}
 			}
+			AssertColour(40, 40, 40, XBitmap.ClipImage(Gray8(8, 8, (x, y) => 40), 4, 4, 4, 4).GetPixel(1, 1));
 		}
 
 		[Fact]
@@ -217,6 +225,8 @@ namespace TALBETIX.Tests
 			Bitmap gray = Gray8(5, 3, (x, y) => 90);
 			Assert.Equal(124, Bytes(XBitmap.Bgr2Gray(colour), out stride)[stride + 4]);
 			Assert.Equal(96, Bytes(XBitmap.Rgb2Gray(colour), out stride)[stride + 4]);
+			AssertColour(124, 124, 124, XBitmap.Bgr2Gray(colour).GetPixel(4, 1));
+			AssertColour(96, 96, 96, XBitmap.Rgb2Gray(colour).GetPixel(4, 1));
 			AssertColour(90, 90, 90, XBitmap.Gray2Bgr(gray).GetPixel(4, 2));
 			AssertColour(90, 90, 90, XBitmap.Gray2Rgb(gray).GetPixel(4, 2));
 			AssertColour(50, 100, 200, XBitmap.Rgb2Bgr(colour).GetPixel(4, 2));
