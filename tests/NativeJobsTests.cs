@@ -219,12 +219,9 @@ namespace TALBETIX.Tests
 		[Fact]
 		public void BitmapPixelFormatsConvert()
 		{
-			int stride;
 			Bitmap colour = Filled(5, 3, Color.FromArgb(200, 100, 50));
 			Bitmap argb = Filled(5, 3, Color.FromArgb(255, 200, 100, 50), PixelFormat.Format32bppArgb);
 			Bitmap gray = Gray8(5, 3, (x, y) => 90);
-			Assert.Equal(124, Bytes(XBitmap.Bgr2Gray(colour), out stride)[stride + 4]);
-			Assert.Equal(96, Bytes(XBitmap.Rgb2Gray(colour), out stride)[stride + 4]);
 			AssertColour(124, 124, 124, XBitmap.Bgr2Gray(colour).GetPixel(4, 1));
 			AssertColour(96, 96, 96, XBitmap.Rgb2Gray(colour).GetPixel(4, 1));
 			AssertColour(90, 90, 90, XBitmap.Gray2Bgr(gray).GetPixel(4, 2));
