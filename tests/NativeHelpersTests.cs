@@ -4,14 +4,14 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
 using Xunit;
-using static TALBETIX.Tests.ManagedJobsTests;
+using static TALBETIX.Tests.ManagedHelpersTests;
 
 namespace TALBETIX.Tests
 {
 	/// <summary>
-	/// The jobs that go through cvint.dll, here its stand-in libcvint.so.
+	/// The helpers that go through cvint.dll, here its stand-in libcvint.so.
 	/// </summary>
-	public class NativeJobsTests
+	public class NativeHelpersTests
 	{
 		static byte[] Bytes(Bitmap bitmap, out int stride)
 		{
@@ -275,7 +275,7 @@ namespace TALBETIX.Tests
 		}
 
 		[Fact]
-		public void NativeJobsRefuseWhatTheyCannotTake()
+		public void NativeHelpersRefuseWhatTheyCannotTake()
 		{
 			Bitmap argb = Filled(8, 8, Color.Red, PixelFormat.Format32bppArgb);
 			Assert.Null(XBitmap.ResizeImage(argb, 4, 4));

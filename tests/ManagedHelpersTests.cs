@@ -7,9 +7,9 @@ using Xunit;
 namespace TALBETIX.Tests
 {
 	/// <summary>
-	/// The jobs that GDI+ and managed code do alone.
+	/// The helpers that need only GDI+ and managed code.
 	/// </summary>
-	public class ManagedJobsTests
+	public class ManagedHelpersTests
 	{
 		internal static Bitmap Filled(int w, int h, Color color, PixelFormat format = PixelFormat.Format24bppRgb)
 		{
