@@ -1086,9 +1086,8 @@ namespace TALBETIX
 		}
 
 		/// <summary>
-		/// Demosaics in steps of 2x2 blocks. The loop variable named y runs over columns and is
-		/// passed as the column argument, and x runs over rows. Pixels that no block visits keep
-		/// the zero that the packed buffer starts with, so they stay black.
+		/// Demosaics in steps of 2x2 blocks. Pixels that no block visits keep the zero that the
+		/// packed buffer starts with, so they stay black.
 		/// </summary>
 		public static unsafe Bitmap BayerGR8To24Rgb(IntPtr pData, int width, int height)
 		{
@@ -1102,11 +1101,11 @@ namespace TALBETIX
 			// each row is then copied to its place in the padded bitmap.
 			byte[] packed = new byte[width * height * 3];
 			GCHandle handle = GCHandle.Alloc(packed, GCHandleType.Pinned);
-			for (int y = 1; y < width - 2; y += 2)
+			for (int x = 1; x < width - 2; x += 2)
 			{
-				for (int x = 1; x < height - 2; x += 2)
+				for (int y = 1; y < height - 2; y += 2)
 				{
-					bayer_bilinear(pData, handle.AddrOfPinnedObject(), width, y, x);
+					bayer_bilinear(pData, handle.AddrOfPinnedObject(), width, x, y);
 				}
 			}
 			handle.Free();
