@@ -1045,39 +1045,39 @@ namespace TALBETIX
 			byte* pDest = (byte*)pRGB24.ToPointer();
 			// The sum is divided as an unsigned integer before it becomes a float, so halves and
 			// quarters are truncated: (3+4)/2 gives 3, not 3.5.
-			fTemp = ((uint)pSrc[x + width * (y + 1)] + pSrc[x + width * (y - 1)]) / 2 * G1;
+			fTemp = ((uint)pSrc[x + width * (y + 1)] + pSrc[x + width * (y - 1)]) / 2 * R1;
 			if (fTemp > 255) fTemp = 255;
 			// The offsets 2, 1 and 0 address the three bytes of each 3-byte output pixel. Each
 			// neighbour average goes into its own slot.
 			pDest[2 + 3 * (x + width * y)] = (byte)fTemp;
-			fTemp = ((uint)pSrc[x + width * y]) * R1;
+			fTemp = ((uint)pSrc[x + width * y]) * G1;
 			if (fTemp > 255) fTemp = 255;
 			pDest[1 + 3 * (x + width * (y))] = (byte)fTemp;
 			fTemp = ((uint)pSrc[(x - 1) + width * (y)] + pSrc[(x + 1) + width * (y)]) / 2 * B1;
 			if (fTemp > 255) fTemp = 255;
 			pDest[3 * (x + width * y)] = (byte)fTemp;
-			fTemp = ((uint)pSrc[x + width * (y + 1)]) * G1;
+			fTemp = ((uint)pSrc[x + width * (y + 1)]) * R1;
 			if (fTemp > 255) fTemp = 255;
 			pDest[2 + 3 * (x + width * (y + 1))] = (byte)fTemp;
-			fTemp = (((uint)(pSrc[x + width * (y)] + pSrc[x + width * (y + 2)] + pSrc[(x - 1) + width * (y + 1)] + pSrc[(x + 1) + width * (y + 1)]))) / 4 * R1;
+			fTemp = (((uint)(pSrc[x + width * (y)] + pSrc[x + width * (y + 2)] + pSrc[(x - 1) + width * (y + 1)] + pSrc[(x + 1) + width * (y + 1)]))) / 4 * G1;
 			if (fTemp > 255) fTemp = 255;
 			pDest[1 + 3 * (x + width * (y + 1))] = (byte)fTemp;
 			fTemp = (((uint)(pSrc[(x + 1) + width * (y)] + pSrc[(x - 1) + width * (y)] + pSrc[(x + 1) + width * (y + 2)] + pSrc[(x - 1) + width * (y + 2)]))) / 4 * B1;
 			if (fTemp > 255) fTemp = 255;
 			pDest[3 * (x + width * (y + 1))] = (byte)fTemp;
-			fTemp = ((uint)(pSrc[x + width * (y + 1)] + pSrc[(x + 2) + width * (y + 1)] + pSrc[x + width * (y - 1)] + pSrc[(x + 2) + width * (y - 1)])) / 4 * G1;
+			fTemp = ((uint)(pSrc[x + width * (y + 1)] + pSrc[(x + 2) + width * (y + 1)] + pSrc[x + width * (y - 1)] + pSrc[(x + 2) + width * (y - 1)])) / 4 * R1;
 			if (fTemp > 255) fTemp = 255;
 			pDest[2 + 3 * ((x + 1) + width * (y))] = (byte)fTemp;
-			fTemp = (((uint)(pSrc[x + width * (y)] + pSrc[(x + 2) + width * (y)] + pSrc[(x + 1) + width * (y - 1)] + pSrc[(x + 1) + width * (y + 1)]))) / 4 * R1;
+			fTemp = (((uint)(pSrc[x + width * (y)] + pSrc[(x + 2) + width * (y)] + pSrc[(x + 1) + width * (y - 1)] + pSrc[(x + 1) + width * (y + 1)]))) / 4 * G1;
 			if (fTemp > 255) fTemp = 255;
 			pDest[1 + 3 * ((x + 1) + width * (y))] = (byte)fTemp;
 			fTemp = ((uint)pSrc[(x + 1) + width * (y)]) * B1;
 			if (fTemp > 255) fTemp = 255;
 			pDest[3 * ((x + 1) + width * (y))] = (byte)fTemp;
-			fTemp = ((uint)(pSrc[x + width * (y + 1)] + pSrc[(x + 2) + width * (y + 1)])) / 2 * G1;
+			fTemp = ((uint)(pSrc[x + width * (y + 1)] + pSrc[(x + 2) + width * (y + 1)])) / 2 * R1;
 			if (fTemp > 255) fTemp = 255;
 			pDest[2 + 3 * ((x + 1) + width * (y + 1))] = (byte)fTemp;
-			fTemp = ((uint)pSrc[(x + 1) + width * (y + 1)]) * R1;
+			fTemp = ((uint)pSrc[(x + 1) + width * (y + 1)]) * G1;
 			if (fTemp > 255) fTemp = 255;
 			pDest[1 + 3 * ((x + 1) + width * (y + 1))] = (byte)fTemp;
 			fTemp = ((uint)(pSrc[(x + 1) + width * (y)] + pSrc[(x + 1) + width * (y + 2)])) / 2 * B1;
