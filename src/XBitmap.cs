@@ -938,15 +938,14 @@ namespace TALBETIX
 			if(background.Size != foreground.Size) { return; }
 			if(foreground.PixelFormat != PixelFormat.Format8bppIndexed) { return; }
 			if(background.PixelFormat != PixelFormat.Format24bppRgb) { return; }
-			Bitmap newImage = background;
 			
 			BitmapData bi = foreground.LockBits(new Rectangle(0, 0, foreground.Width, foreground.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, foreground.PixelFormat);
 	
 			// The background stride is passed as the step. The mask is locked read-only and its
 			// own stride is never passed on.
-			BitmapData ci = newImage.LockBits(new Rectangle(0, 0, newImage.Width, newImage.Height), ImageLockMode.ReadWrite, newImage.PixelFormat);
-			zcv_overlap_mask(ci.Scan0, bi.Scan0, newImage.Height, newImage.Width, ci.Stride);
-			newImage.UnlockBits(ci);
+			BitmapData ci = background.LockBits(new Rectangle(0, 0, background.Width, background.Height), ImageLockMode.ReadWrite, background.PixelFormat);
+			zcv_overlap_mask(ci.Scan0, bi.Scan0, background.Height, background.Width, ci.Stride);
+			background.UnlockBits(ci);
 			foreground.UnlockBits(bi);
 			return;
 		}
@@ -1007,8 +1006,7 @@ namespace TALBETIX
 					{
 						channel = 1;
 					}
-					int nRet = 0;
-					nRet = SavePicture(savePath, SourceData.Scan0, bmp.Height, bmp.Width, imageQualityValue, SourceData.Stride, channel);
+					int nRet = SavePicture(savePath, SourceData.Scan0, bmp.Height, bmp.Width, imageQualityValue, SourceData.Stride, channel);
 					if (nRet >= 0)
 					{
 						bRet = true;
@@ -1091,12 +1089,10 @@ namespace TALBETIX
 		/// </summary>
 		public static unsafe Bitmap BayerGR8To24Rgb(IntPtr pData, int width, int height)
 		{
-			Bitmap destImage = null;      // 待创建转换图像
 			// 创建目标位图
-			destImage = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+			Bitmap destImage = new Bitmap(width, height, PixelFormat.Format24bppRgb);
 			BitmapData bmpData = destImage.LockBits(new Rectangle(0, 0, destImage.Width, destImage.Height),
 			ImageLockMode.ReadWrite, destImage.PixelFormat);
-			byte* pDest = (byte*)bmpData.Scan0.ToPointer();
 			// bayer_bilinear writes rows of width*3 bytes, so the blocks go to a packed buffer and
 			// each row is then copied to its place in the padded bitmap.
 			byte[] packed = new byte[width * height * 3];
@@ -1111,7 +1107,7 @@ namespace TALBETIX
 			handle.Free();
 			for (int row = 0; row < height; row++)
 			{
-				System.Runtime.InteropServices.Marshal.Copy(packed, row * width * 3, (IntPtr)(pDest + row * bmpData.Stride), width * 3);
+				Marshal.Copy(packed, row * width * 3, bmpData.Scan0 + row * bmpData.Stride, width * 3);
 			}
 			destImage.UnlockBits(bmpData);
 			return destImage;
@@ -1124,7 +1120,6 @@ namespace TALBETIX
 		public static unsafe Bitmap Rgb8packedTo24Rgb(IntPtr pData, int width, int height)
 		{
 			byte[] destPixels = new byte[width * height * 3];//换算swap后图像
-			Bitmap destImage = null;      // 待创建转换图像
 			byte* pSrc = (byte*)pData.ToPointer();
 			for (int y = 0; y < height; y++)
 			{
@@ -1135,14 +1130,14 @@ namespace TALBETIX
 					destPixels[y * width * 3 + x * 3 + 2] = pSrc[y * width * 3 + x * 3];
 				}
 			}
-			destImage = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+			Bitmap destImage = new Bitmap(width, height, PixelFormat.Format24bppRgb);
 			BitmapData bitmapData = destImage.LockBits(new Rectangle(0, 0, destImage.Width, destImage.Height), ImageLockMode.ReadWrite, destImage.PixelFormat);
 			IntPtr intPtr = bitmapData.Scan0;
 			// GDI+ pads each row to a multiple of 4 bytes, so each row of width*3 bytes is copied to
 			// its own start, Stride bytes after the last.
 			for (int y = 0; y < height; y++)
 			{
-				System.Runtime.InteropServices.Marshal.Copy(destPixels, y * width * 3, intPtr + y * bitmapData.Stride, width * 3);
+				Marshal.Copy(destPixels, y * width * 3, intPtr + y * bitmapData.Stride, width * 3);
 			}
 			destImage.UnlockBits(bitmapData);
 			return destImage;
@@ -1156,26 +1151,23 @@ namespace TALBETIX
 		{
 			Log.Write("RGB = >BGR beginning...");
 			byte[] destPixels = new byte[width * height * 3];//换算swap后图像
-			Bitmap destImage = null;      // 待创建转换图像
-			
-			byte[] pSrc = pData;
 			for (int y = 0; y < height; y++)
 			{
 				for (int x = 0; x < width; x++)
 				{
-					destPixels[y * width * 3 + x * 3] = pSrc[y * width * 3 + x * 3 + 2];
-					destPixels[y * width * 3 + x * 3 + 1] = pSrc[y * width * 3 + x * 3 + 1];
-					destPixels[y * width * 3 + x * 3 + 2] = pSrc[y * width * 3 + x * 3];
+					destPixels[y * width * 3 + x * 3] = pData[y * width * 3 + x * 3 + 2];
+					destPixels[y * width * 3 + x * 3 + 1] = pData[y * width * 3 + x * 3 + 1];
+					destPixels[y * width * 3 + x * 3 + 2] = pData[y * width * 3 + x * 3];
 				}
 			}
-			destImage = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+			Bitmap destImage = new Bitmap(width, height, PixelFormat.Format24bppRgb);
 			BitmapData bitmapData = destImage.LockBits(new Rectangle(0, 0, destImage.Width, destImage.Height), ImageLockMode.ReadWrite, destImage.PixelFormat);
 			IntPtr intPtr = bitmapData.Scan0;
 			// Row by row, as in the pointer overload, since each bitmap row starts Stride bytes
 			// after the last.
 			for (int y = 0; y < height; y++)
 			{
-				System.Runtime.InteropServices.Marshal.Copy(destPixels, y * width * 3, intPtr + y * bitmapData.Stride, width * 3);
+				Marshal.Copy(destPixels, y * width * 3, intPtr + y * bitmapData.Stride, width * 3);
 			}
 			destImage.UnlockBits(bitmapData);
 			Log.Write("RGB = >BGR ending...");
