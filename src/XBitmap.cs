@@ -910,10 +910,10 @@ namespace TALBETIX
 		public static Bitmap CompressImageWithQuality(Bitmap bitmap, int quality = 30)
 		{
 			EncoderParameters encoderParameters = new EncoderParameters(1);
-			encoderParameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
+			encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, quality);
 			// The stream is not disposed, because a Bitmap created from a stream needs that stream
 			// to stay open for the bitmap's whole lifetime.
-			MemoryStream ms = new System.IO.MemoryStream();
+			MemoryStream ms = new MemoryStream();
 			ImageCodecInfo jpegEncoder = null;
 			ImageCodecInfo[] encoders = ImageCodecInfo.GetImageEncoders();
 			for (int i = 0; i < encoders.Length; i++)
@@ -939,7 +939,7 @@ namespace TALBETIX
 			if(foreground.PixelFormat != PixelFormat.Format8bppIndexed) { return; }
 			if(background.PixelFormat != PixelFormat.Format24bppRgb) { return; }
 			
-			BitmapData bi = foreground.LockBits(new Rectangle(0, 0, foreground.Width, foreground.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, foreground.PixelFormat);
+			BitmapData bi = foreground.LockBits(new Rectangle(0, 0, foreground.Width, foreground.Height), ImageLockMode.ReadOnly, foreground.PixelFormat);
 	
 			// The background stride is passed as the step. The mask is locked read-only and its
 			// own stride is never passed on.
@@ -1016,7 +1016,7 @@ namespace TALBETIX
 						Log.Write("[SavePicture] " + savePath + " return value is " + nRet);						
 					}		  
 				} 
-				catch (System.Exception ex)
+				catch (Exception ex)
 				{
 					Log.Write("[SavePicture] " + savePath + " has exception: " + ex.ToString());
 					bRet = false;
