@@ -83,14 +83,11 @@ namespace TALBETIX.Tests
 			Assert.NotSame(source, copy);
 			Assert.Equal(source.GetPixel(6, 1), copy.GetPixel(6, 1));
 
-			int stride;
 			Bitmap gray = XBitmap.ResizeImage(Gray8(5, 4, (x, y) => (byte)(x < 2 ? 40 : 200)), 10, 8);
-			byte[] bytes = Bytes(gray, out stride);
 			Assert.Equal(PixelFormat.Format8bppIndexed, gray.PixelFormat);
 			Assert.Equal(new Size(8, 8), gray.Size);
-			Assert.Equal(40, bytes[3 * stride + 1]);
-			Assert.Equal(200, bytes[3 * stride + 7]);
 			AssertColour(40, 40, 40, gray.GetPixel(1, 3));
+			AssertColour(200, 200, 200, gray.GetPixel(7, 3));
 		}
 
 		[Fact]
