@@ -13,16 +13,6 @@ namespace TALBETIX.Tests
 	/// </summary>
 	public class NativeHelpersTests
 	{
-		static byte[] Bytes(Bitmap bitmap, out int stride)
-		{
-			BitmapData data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, bitmap.PixelFormat);
-			stride = data.Stride;
-			byte[] bytes = new byte[data.Stride * bitmap.Height];
-			Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
-			bitmap.UnlockBits(data);
-			return bytes;
-		}
-
 		static Bitmap Gray8(int w, int h, Func<int, int, byte> value)
 		{
 			Bitmap bitmap = new Bitmap(w, h, PixelFormat.Format8bppIndexed);
